@@ -1,0 +1,7 @@
+namespace DistributedLicense.Dashboard
+{
+    public class DashboardPassowrdExistsResponse
+    {
+        public bool Exists { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DistributedLicense.Dashboard
+{
+    public class DashboardPasswordRequest
+    {
+        public string Password { get; set; }
+    }
+}

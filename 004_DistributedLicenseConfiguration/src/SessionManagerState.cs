@@ -1,0 +1,12 @@
+namespace DistributedLicense.Configuration
+{
+    public enum SessionManagerState
+    {
+        Unavailable,
+        NoSession,
+        NoSlotUsed,
+        AnySlotUsed,
+        AllSlotsUsed,
+        TooManyDevices
+    }
+}
