@@ -7,8 +7,9 @@ namespace DistributedLicense.Configuration
 {
     public class InstallerConfigurationProvider
     {
-        public static readonly string INSTALLER_VERSION_LINK = "https://downloads.example/production/version.txt";
-        public static readonly string INSTALLER_LINK = "https://downloads.example/production/DistributedLicense_Setup.exe";
+        private static readonly string DOWNLOADS_HOST = Environment.GetEnvironmentVariable("DISTRIBUTED_LICENSE_DOWNLOADS_HOST") ?? "https://downloads.example";
+        public static readonly string INSTALLER_VERSION_LINK = DOWNLOADS_HOST + "/production/version.txt";
+        public static readonly string INSTALLER_LINK = DOWNLOADS_HOST + "/production/DistributedLicense_Setup.exe";
 
         public static string GetAuthorizationHeader()
         {

@@ -5,8 +5,8 @@ namespace DistributedLicense.Configuration
 {
     internal class SettingsEncoder
     {
-        private const string AES_IV = "<AES_IV_BASE64_PLACEHOLDER>";
-        private const string AES_KEY = "<AES_KEY_BASE64_PLACEHOLDER>";
+        private const string AES_IV = "H2CQkLaH/j+LckqfdZLDdQ==";
+        private const string AES_KEY = "a57BWP4EN4Yt8F+TnX+62Xv6hn8Ft3H/WiKxG25IGns=";
 
         public static string? Decode(string? str)
         {

@@ -19,10 +19,10 @@ namespace Handlers
         /// </summary>
         public ApiResponse2 Handle(RequestInfo ctx)
         {
-            if (ctx.HttpMethod == HttpMethod.Post)
+            if (ctx.HttpMethod() == HttpMethod.Post)
             {
-                var ipAddress = ctx.QueryParameters["ipaddress"];
-                var lastAlias = ctx.QueryParameters["alias"];
+                var ipAddress = ctx.QueryParameters()["ipaddress"];
+                var lastAlias = ctx.QueryParameters()["alias"];
                 this._blocker.Add(ipAddress, lastAlias);
                 Log2.LogInfo(StringTable.GetString214() + ipAddress + StringTable.GetString215());
                 return ApiResponse2.Ok();

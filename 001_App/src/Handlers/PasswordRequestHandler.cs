@@ -13,14 +13,14 @@ namespace Handlers
         {
             var dashboardPasswordRequest = ReadDashboardPasswordRequest(request);
 
-            if (request.Path.Contains(StringTable.GetString264()) && !PasswordFile.Matches(dashboardPasswordRequest))
+            if (request.Path().Contains(StringTable.GetString264()) && !PasswordFile.Matches(dashboardPasswordRequest))
             {
                 Log2.LogWarning(StringTable.GetString265());
 
                 return ApiResponse2.WithStatus(HttpStatusCode.Unauthorized, null);
             }
 
-            if (request.Path.Contains(StringTable.GetString266()))
+            if (request.Path().Contains(StringTable.GetString266()))
             {
                 var exist = PasswordFile.Exists();
                 return ApiResponse2.FromObject(new DashboardPassowrdExistsResponse
@@ -47,9 +47,9 @@ namespace Handlers
         {
             var input = string.Empty;
 
-            if (request.Body?.Length > 0L)
+            if (request.Body()?.Length > 0L)
             {
-                using (var reader = new StreamReader(request.Body))
+                using (var reader = new StreamReader(request.Body()))
                 {
                     var serialization = JsonConvert.DeserializeObject<DashboardPasswordRequest>(reader.ReadToEnd());
                     input = serialization?.Password;

@@ -32,7 +32,7 @@ namespace Handlers {
                 Alias = ConnectionHelpers.ReadFingerPrint(_managers),
                 LastOnline = ConnectionHelpers.ReadLastConnection(_managers),
                 NotificationLink = notificationLink,
-                NewerAppVersion = _conf.IPAddress.Equals(request.RemoteAddress()) ? UpdateChecker.LatestVersion() : null,
+                NewerAppVersion = _conf.IPAddress.Equals(request.RemoteAddress()) ? UpdateChecker.LatestVersion : null,
                 Managers = _clients.Select(v => {
                     var (a, b, c) = v.GetState();
                     return new SessionStatusResponse((a, b, c), v.GetFeatureStates());

@@ -18,7 +18,7 @@ namespace Handlers
         /// </summary>
         public ApiResponse2 Handle(RequestInfo ctx)
         {
-            var ipAddress = ctx.QueryParameters["ipaddress"];
+            var ipAddress = ctx.QueryParameters()["ipaddress"];
 
             this._blocker.Remove(ipAddress);
             Log2.LogInfo(StringTable.GetString214() + ipAddress + StringTable.GetString216());

@@ -18,8 +18,8 @@ namespace Handlers
         {
             try
             {
-                var sessionId = request.QueryParameters[StringTable.GetString157()];
-                var routeId = request.QueryParameters.ContainsKey(StringTable.GetString204()) ? request.QueryParameters[StringTable.GetString204()] : null;
+                var sessionId = request.QueryParameters()[StringTable.GetString157()];
+                var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
 
                 routeLookup.FindById(routeId).EndSession(sessionId);
             }

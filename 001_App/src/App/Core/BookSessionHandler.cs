@@ -22,7 +22,7 @@ namespace App.Core
         {
             var clientId = GetParameter(request, StringTable.GetString153());
 
-            if (blockadeManager.IsBlockaded(request.RemoteAddress.ToString()))
+            if (blockadeManager.IsBlockaded(request.RemoteAddress().ToString()))
             {
                 Log2.LogDebug("Client " + clientId + " ip belongs to black list. Removed from whitelist.");
 
@@ -35,7 +35,7 @@ namespace App.Core
             var clientInfo = GetParameter(request, StringTable.GetString203());
             var routeId = GetParameter(request, StringTable.GetString204());
             var tracker = routeLookup.FindById(routeId);
-            var session = new SessionState(new SessionStateContext(clientId, request.RemoteAddress, featureIds, clientName, clientInfo));
+            var session = new SessionState(new SessionStateContext(clientId, request.RemoteAddress(), featureIds, clientName, clientInfo));
 
             if (tracker.CanAdmit(featureIds, session))
             {
@@ -51,7 +51,7 @@ namespace App.Core
 
         private static string GetParameter(RequestInfo request, string key)
         {
-            return HttpUtility.UrlDecode(request.QueryParameters.ContainsKey(key) ? request.QueryParameters[key] : string.Empty);
+            return HttpUtility.UrlDecode(request.QueryParameters().ContainsKey(key) ? request.QueryParameters()[key] : string.Empty);
         }
     }
 }

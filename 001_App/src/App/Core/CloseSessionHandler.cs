@@ -14,11 +14,11 @@ namespace App.Core
 
         public ApiResponse2 Handle(RequestInfo request)
         {
-            var routeId = request.QueryParameters.ContainsKey(StringTable.GetString204()) ? request.QueryParameters[StringTable.GetString204()] : null;
+            var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
             var tracker = routeLookup.FindById(routeId);
-            tracker.GetSession(request.QueryParameters[StringTable.GetString157()], false);
+            tracker.GetSession(request.QueryParameters()[StringTable.GetString157()], false);
 
-            return ApiResponse2.Ok;
+            return ApiResponse2.Ok();
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using App.Resources;
 using Handlers;
 using Licensing.Rules;
+using Newtonsoft.Json;
 
 namespace App.Core
 {
@@ -63,6 +64,21 @@ namespace App.Core
 
         public static string ReadFingerPrint(IConfigurationWriter[] writers) =>
             writers.FirstOrDefault(writer => writer.IsAvailable())?.ResolveValue(StringTable.GetString183());
+
+        /// <summary>
+        /// The value is kept as JSON under the file name in every available store and read back
+        /// from the first; a missing value gives default.
+        /// </summary>
+        public static T Load<T>(IConfigurationWriter[] writers, string fileName)
+        {
+            var json = writers.FirstOrDefault(writer => writer.IsAvailable())?.ResolveValue(fileName);
+            return json == null ? default(T) : JsonConvert.DeserializeObject<T>(json);
+        }
+
+        public static void Save<T>(IConfigurationWriter[] writers, string fileName, T value)
+        {
+            writers.Where(writer => writer.IsAvailable()).ToList().ForEach(writer => writer.Store(fileName, JsonConvert.SerializeObject(value)));
+        }
 
         public static void SyncConnectionInfo(IConfigurationSource source, IConfigurationWriter[] writers)
         {

@@ -16,11 +16,11 @@ namespace App.Core
 
         public ApiResponse2 Handle(RequestInfo request)
         {
-            var routeId = request.QueryParameters.ContainsKey(StringTable.GetString204()) ? request.QueryParameters[StringTable.GetString204()] : null;
+            var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
 
             var tracker = routeLookup.FindById(routeId);
             tracker.GetActiveSessions();
-            tracker.FindSession(SessionState.ComputeSessionId(request.QueryParameters[StringTable.GetString153()], request.RemoteAddress.ToString())).TryInvoke(session => tracker.GetSession(session.Id, true));
+            tracker.FindSession(SessionState.ComputeSessionId(request.QueryParameters()[StringTable.GetString153()], request.RemoteAddress().ToString())).TryInvoke(session => tracker.GetSession(session.Id, true));
 
             var features = tracker.GetFeatureStates().Select(state => new GetFeaturesResponse { Id = state.Feature.Id, Name = state.Feature.Name, Quantity = state.Quantity, MaxQuantity = (int)state.Feature.Quantity, Aliases = state.Aliases });
 

@@ -16,7 +16,7 @@ namespace App.Core
 
         public ApiResponse2 Handle(RequestInfo request)
         {
-            return ApiResponse2.FromObject(licenseTrackers.Select(tracker => tracker.License).Where(license => license?.IsOk == true).Select(license => new GetSessionsResponse(license)).ToList());
+            return ApiResponse2.FromObject(licenseTrackers.Select(tracker => tracker.License()).Where(license => license?.IsOk == true).Select(license => new GetSessionsResponse(license)).ToList());
         }
     }
 }

@@ -20,9 +20,12 @@ namespace App.Core
     internal enum AccessLevel
     {
         None,
-        Read,
-        Write,
-        Admin
+        Text,
+        Json,
+        Object,
+        Public,
+        HttpResponse = Text,
+        status_ok = Text
     }
     
     internal interface ILicensingApiClient
@@ -73,7 +76,7 @@ namespace Handlers
             _routes = routes ?? throw new ArgumentNullException(StringTable.GetString217());
         }
         
-        protected override Task HandleRequestAsync(IHttpContext context)
+        protected override Task HandleRequest(IHttpContext context)
         {
             LicenseRouteHandler.RequestContext2 requestContext = new LicenseRouteHandler.RequestContext2
             {
@@ -112,7 +115,7 @@ namespace Handlers
             
             internal bool Matches(Route route)
             {
-                return route.Matcher().sc(Request);
+                return route.Matcher().Matches(Request);
             }
             
             internal ApiResponse2 ExecuteRoute(Route route)

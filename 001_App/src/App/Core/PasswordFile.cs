@@ -27,7 +27,7 @@ namespace App.Core
             var content = ReadContent();
 
             if (!string.IsNullOrEmpty(content))
-                return AesCipher.Aes.DecryptFromBase64(content);
+                return AesCipher.Aes().DecryptFromBase64(content);
 
             return null;
         }
@@ -42,7 +42,7 @@ namespace App.Core
             if (string.IsNullOrEmpty(password))
                 return false;
 
-            var encrypted = AesCipher.Aes.EncryptToBase64(password);
+            var encrypted = AesCipher.Aes().EncryptToBase64(password);
             File.WriteAllText(StringTable.GetString177(), encrypted);
             return true;
         }

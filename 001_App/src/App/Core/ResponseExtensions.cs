@@ -32,6 +32,8 @@ namespace App.Core {
           return "application/json";
         case AccessLevel.Object:
           return "application/json";
+        case AccessLevel.Public:
+          return "text/html";
         default:
           // Any kind without a mapping, including 0, throws here, so it must only be reached with
           // content present.

@@ -19,7 +19,7 @@ namespace App.Core
             LicenseTracker route;
 
             if (!string.IsNullOrEmpty(id))
-                route = routes.FirstOrDefault(x => x.License.Id == id) ??
+                route = routes.FirstOrDefault(x => x.License().Id == id) ??
                         throw new ArgumentException(StringTable.GetString175() + id + StringTable.GetString176());
             else
                 route = routes.FirstOrDefault();

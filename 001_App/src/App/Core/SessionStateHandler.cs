@@ -16,7 +16,7 @@ namespace App.Core
 
         public ApiResponse2 Handle(RequestInfo request)
         {
-            var state = (licenseTrackers.Any() ? licenseTrackers.Max(GetState) : SessionManagerState.Free).ToString();
+            var state = (licenseTrackers.Any() ? licenseTrackers.Max(GetState) : SessionManagerState.NoSession).ToString();
 
             return ApiResponse2.FromText(state, AccessLevel.HttpResponse);
         }
@@ -29,12 +29,12 @@ namespace App.Core
             if (!(lastRejection > threshold))
             {
                 if (tracker.ActiveSessionCount != tracker.SeatCount)
-                    return tracker.ActiveSessionCount > 0 ? SessionManagerState.FinancedIpRestricted : SessionManagerState.FinancedOutOfLicenses;
+                    return tracker.ActiveSessionCount > 0 ? SessionManagerState.AnySlotUsed : SessionManagerState.NoSlotUsed;
 
-                return SessionManagerState.FinancedAndUsedThisLicense;
+                return SessionManagerState.AllSlotsUsed;
             }
 
-            return SessionManagerState.IsEndedNotLicensed;
+            return SessionManagerState.TooManyDevices;
         }
     }
 }

@@ -54,12 +54,12 @@ namespace App.Core
 
         private static string Encode(string value)
         {
-            return value != null ? AesCipher.Aes.EncryptToBase64(value) : null;
+            return value != null ? AesCipher.Aes().EncryptToBase64(value) : null;
         }
 
         private static string Decode(string value)
         {
-            return value != null ? AesCipher.Aes.DecryptFromBase64(value) : null;
+            return value != null ? AesCipher.Aes().DecryptFromBase64(value) : null;
         }
     }
 }

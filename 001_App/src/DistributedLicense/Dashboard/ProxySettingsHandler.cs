@@ -51,7 +51,7 @@ namespace Handlers
 
         public ApiResponse2 Handle(RequestInfo request)
         {
-            if (request.HttpMethod == HttpMethod.Get)
+            if (request.HttpMethod() == HttpMethod.Get)
             {
                 configuration.ReloadSettingsFromFile();
                 return ApiResponse2.FromObject(ProxySettings.FromConfiguration(configuration));
@@ -59,7 +59,7 @@ namespace Handlers
 
             Log2.LogDebug(StringTable.GetString271());
 
-            configuration.UpdateProxySettings(ProxySettings.FromParams(request.QueryParameters));
+            configuration.UpdateProxySettings(ProxySettings.FromParams(request.QueryParameters()));
             return ApiResponse2.Ok();
         }
     }

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 
 namespace DistributedLicense.Dashboard
 {
-    public class ServerCertificateSettingsRequestHandler : IRequestProcessor
+    internal class ServerCertificateSettingsRequestHandler : IRequestProcessor
     {
         private readonly ServerConfiguration serverConfiguration;
         private readonly ApplicationConfiguration applicationConfiguration;
@@ -22,7 +22,7 @@ namespace DistributedLicense.Dashboard
         ApiResponse2 IRequestProcessor.Handle(RequestInfo request)
         {
             // GET
-            if (request.HttpMethod == HttpMethod.Get)
+            if (request.HttpMethod() == HttpMethod.Get)
             {
                 serverConfiguration.ReloadSettingsFromFile();
 
@@ -45,13 +45,13 @@ namespace DistributedLicense.Dashboard
             }
 
             // POST
-            if (request.HttpMethod == HttpMethod.Post)
+            if (request.HttpMethod() == HttpMethod.Post)
             {
                 Log2.LogDebug(StringTable.GetString272());
 
                 PostServerCertificateRequest postServerCertificateRequest = null;
 
-                using (var reader = new StreamReader(request.Body))
+                using (var reader = new StreamReader(request.Body()))
                 {
                     postServerCertificateRequest = JsonConvert.DeserializeObject<PostServerCertificateRequest>(reader.ReadToEnd());
                     postServerCertificateRequest.FileName = DataFiles.GetFilePath(applicationConfiguration.AppTitle, postServerCertificateRequest.FileName);

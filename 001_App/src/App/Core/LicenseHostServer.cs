@@ -1,0 +1,9 @@
+using Handlers;
+
+namespace App.Core
+{
+    internal partial class LicenseHost
+    {
+        private LicenseRouteHandler licenseServer;
+    }
+}
