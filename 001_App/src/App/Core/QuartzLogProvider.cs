@@ -12,9 +12,8 @@ namespace App.Core {
         {
           if (exception == null)
           {
-            // The inner format gets only the level as its argument, so the message text is not
-            // placed in the output.
-            Log2.LogWarning(string.Format(string.Format("{0}", logLevel, messageFunc()), formatParameters));
+            // The level is placed before the message text, then Quartz's parameters fill it.
+            Log2.LogWarning(string.Format(string.Format("{0} {1}", logLevel, messageFunc()), formatParameters));
           }
           else
           {
