@@ -90,18 +90,18 @@ namespace DistributedLicense.TrayManager
                 }
                 else if (serviceController.Status != ServiceControllerStatus.Running)
                 {
-                    _lastStatus = SessionManagerState.ServiceStopped;
+                    _lastStatus = SessionManagerState.Unavailable;
                 }
-                else if (_lastStatus == SessionManagerState.ServiceStopped)
+                else if (_lastStatus == SessionManagerState.Unavailable)
                 {
                     // Leaves the stopped state so the next session poll runs again; the real slot
                     // state replaces this placeholder within 15 seconds.
-                    _lastStatus = SessionManagerState.NoSlotIsUsed;
+                    _lastStatus = SessionManagerState.NoSlotUsed;
                 }
             }
             catch
             {
-                _lastStatus = SessionManagerState.ServiceStopped;
+                _lastStatus = SessionManagerState.Unavailable;
             }
         }
         
@@ -109,7 +109,7 @@ namespace DistributedLicense.TrayManager
         {
             // Skips the HTTP call while the service is down, so the stopped icon is not
             // overwritten.
-            if (_lastStatus == SessionManagerState.ServiceStopped) return;
+            if (_lastStatus == SessionManagerState.Unavailable) return;
             try
             {
                 var client = new RestClient(GetServerUrl());
@@ -167,12 +167,12 @@ namespace DistributedLicense.TrayManager
         {
             switch (_lastStatus)
             {
-                case SessionManagerState.ServiceStopped: return "service stopped";
-                case SessionManagerState.NotActivated: return "no license";
-                case SessionManagerState.NoSlotIsUsed: return "no slot is used";
-                case SessionManagerState.SomeSlotsAreUsed: return "some slots are used";
-                case SessionManagerState.AllSlotsAreUsed: return "all slots are used";
-                case SessionManagerState.NotEnoughSlots: return "not enough slots";
+                case SessionManagerState.Unavailable: return "service stopped";
+                case SessionManagerState.NoSession: return "no license";
+                case SessionManagerState.NoSlotUsed: return "no slot is used";
+                case SessionManagerState.AnySlotUsed: return "some slots are used";
+                case SessionManagerState.AllSlotsUsed: return "all slots are used";
+                case SessionManagerState.TooManyDevices: return "not enough slots";
             }
             // Reached only if the state holds a value not listed above.
             throw new ArgumentOutOfRangeException(nameof(_lastStatus));
@@ -182,20 +182,20 @@ namespace DistributedLicense.TrayManager
         {
             switch (_lastStatus)
             {
-                case SessionManagerState.ServiceStopped: 
+                case SessionManagerState.Unavailable: 
                     return Properties.Resources.FaviconInactive;
                 
-                case SessionManagerState.NotActivated: 
-                case SessionManagerState.NoSlotIsUsed:
+                case SessionManagerState.NoSession: 
+                case SessionManagerState.NoSlotUsed:
                     return Properties.Resources.Favicon;
                 
-                case SessionManagerState.SomeSlotsAreUsed: 
+                case SessionManagerState.AnySlotUsed: 
                     return Properties.Resources.FaviiconDevices;
                 
-                case SessionManagerState.AllSlotsAreUsed: 
+                case SessionManagerState.AllSlotsUsed: 
                     return Properties.Resources.FaviiconNoFreeSlots_1;
                 
-                case SessionManagerState.NotEnoughSlots:
+                case SessionManagerState.TooManyDevices:
                 {
                     // 1 2 3 4 3 2 1 2 ...
                     if (_animationStep % 6 == 0) return Properties.Resources.FaviiconNoFreeSlots_1;
