@@ -38,8 +38,10 @@ namespace Handlers
 
                 LicenseStorage.SaveLicense(_licenseFilePath, response.LicenseXML, index);
                 _licenseService.AddRoute(new LicenseTracker(license));
-                ConnectionHelpers.WriteConnectionInfo(_syncLicenseFiles, alias, DateTime.UtcNow);
-                ConnectionHelpers.WriteFingerPrint(_syncLicenseFiles, MachineFingerprint.GetMachineFingerprint());
+                // As the check job records it: the machine's fingerprint beside the connection time; the
+                // alias goes where the status route reads it (ReadFingerPrint).
+                ConnectionHelpers.WriteConnectionInfo(_syncLicenseFiles, MachineFingerprint.GetMachineFingerprint(), DateTime.UtcNow);
+                ConnectionHelpers.WriteFingerPrint(_syncLicenseFiles, alias);
 
                 Log2.LogInfo(string.Format("License {0} was activated.", index + 1));
                 return ApiResponse2.FromObject(new GetSessionsResponse(license));

@@ -100,7 +100,7 @@ namespace App.Core
 
             return Directory.GetFiles(directory, StringTable.GetString84())
                 .Concat(Directory.GetFiles(directory, StringTable.GetString85()))
-                .OrderBy(filePath => filePath).ToList();
+                .OrderBy(filePath => filePath, StringComparer.Ordinal).ToList();
         }
 
         private static string GetBaseDirectory(string productName)
