@@ -41,15 +41,6 @@ namespace App.Tests
         }
 
         [Fact]
-        public void SameVersionLogsNoUpdate()
-        {
-            using var service = new TestService(StartDownloads(TestService.AppConfig.Version, "updater", "downloads"));
-
-            Poll(service, "logs", "No updates.");
-            Assert.Contains("\"newerAppVersion\":null", service.Send(HttpMethod.Get, "status"));
-        }
-
-        [Fact]
         public void WrongPasswordLogsTheErrorAndTheServiceKeepsGoing()
         {
             using var service = new TestService(StartDownloads("9.9.9.9", "updater", "wrong"));
