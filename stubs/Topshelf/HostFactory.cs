@@ -1,6 +1,6 @@
 // Stand-in for Topshelf: the HostFactory.Run, HostConfigurator, ServiceControl and HostControl members that
 // ServiceBootstrapper and LicenseWindowsService call. It runs the service in the console until Ctrl+C or SIGTERM,
-// and records the running service under its service name for the ServiceController stand-in (stubs/ServiceController).
+// and records the service it runs, and how it was started, for the ServiceController stand-in (stubs/ServiceController).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -97,10 +97,7 @@ namespace Topshelf
                 Console.Error.WriteLine(e);
                 exitCode = 1;
             }
-            finally
-            {
-                File.Delete(record);
-            }
+            // The record stays, as an installed service stays known to the service manager when stopped.
             return Environment.ExitCode = exitCode;
         }
 
