@@ -80,7 +80,7 @@ namespace DistributedLicense.TrayManager
         {
             try
             {
-                var serviceController = new ServiceController(ApplicationConfiguration.SERVICE_NAME);
+                using var serviceController = new ServiceController(ApplicationConfiguration.SERVICE_NAME);
                 // Starts the service only once per run; if it stops again later, the tray just
                 // shows it as stopped instead of restarting it.
                 if (serviceController.Status == ServiceControllerStatus.Stopped && !_wasEverRunned)
