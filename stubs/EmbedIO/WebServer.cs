@@ -76,8 +76,8 @@ namespace EmbedIO
         public WebServer OnAny(string baseRoute, Func<IHttpContext, Task> handler) => WithModule(new ActionModule(baseRoute, handler));
 
         /// <summary>
-        /// Starts listening before it returns (a taken port throws here); the task ends when the
-        /// server is disposed.
+        /// Starts listening before it returns; a listener that cannot start (a taken port) faults the
+        /// returned task, as an async method's failure does. The task ends when the server is disposed.
         /// </summary>
         public Task RunAsync()
         {
@@ -113,7 +113,14 @@ namespace EmbedIO
 
             app = builder.Build();
             app.Run(HandleAsync);
-            app.StartAsync().GetAwaiter().GetResult();
+            try
+            {
+                app.StartAsync().GetAwaiter().GetResult();
+            }
+            catch (Exception e)
+            {
+                return Task.FromException(e);
+            }
             return stopped.Task;
         }
 
@@ -382,7 +389,7 @@ namespace EmbedIO
             return body;
         }
 
-        /// <summary>Runs the writer at once: callers return without awaiting the send.</summary>
+        /// <summary>Runs the writer at once and returns its task.</summary>
         public static Task SendDataAsync(this IHttpContext context, Func<IHttpContext, object, Task> writer, object data)
         {
             return writer(context, data);

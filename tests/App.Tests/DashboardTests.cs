@@ -48,7 +48,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void SavedCertificateServesHttpsAtTheNextStartUntilItsFileIsMissing()
+        public void SavedCertificateServesHttpsAtTheNextStartUntilItsFileIsMissingOrUnreadable()
         {
             var port = TestService.NewFolder();
             var httpsPort = TestService.FreePort();
@@ -95,6 +95,17 @@ namespace App.Tests
                 Assert.Equal("Distributed License Server", service.Send(HttpMethod.Get, "info"));
                 Assert.Contains("\"useCertificate\":false", service.Send(HttpMethod.Get, "certificate"));
                 Assert.Contains("UseCertificate = false", File.ReadAllText("configuration.toml"));
+
+                File.WriteAllText(Path.Combine(data, "server.lic"), "not a certificate");
+                service.Send(HttpMethod.Post, "certificate", body:
+                    "{\"useCertificate\": true, \"fileName\": \"server.lic\", \"password\": \"pfx-pw\", \"address\": \"127.0.0.1\", \"port\": " + httpsPort + "}");
+            }
+            // An unreadable certificate is logged as an error, and plain HTTP serves.
+            using (service = new TestService(port))
+            {
+                Assert.Equal("Distributed License Server", service.Send(HttpMethod.Get, "info"));
+                Assert.Contains(JArray.Parse(service.Send(HttpMethod.Get, "logs")), row => (string)row["hexColor"] == StringTable.GetString33()
+                    && ((string)row["msg"]).EndsWith("Сертификат не удалось загрузить. Сервер работает без HTTPS."));
             }
         }
 

@@ -31,20 +31,29 @@ namespace App.Tests
         }
 
         [Fact]
-        public void ServiceTakesTheAlternativePortWhenThePrimaryIsTaken()
+        public void ServiceTakesTheAlternativePortWhenThePrimaryIsTakenAndFailsWhenBothAre()
         {
             var alternativePort = TestService.FreePort();
             var port = TestService.NewFolder(alternativePort: alternativePort);
             var taken = new TcpListener(IPAddress.Loopback, port);
             taken.Start();
+            var alternativeTaken = new TcpListener(IPAddress.Loopback, alternativePort);
             try
             {
-                using var service = new TestService(alternativePort);
-                Assert.Equal("NoSession", service.Send(HttpMethod.Get, "sessions_state"));
+                using (var service = new TestService(alternativePort))
+                    Assert.Equal("NoSession", service.Send(HttpMethod.Get, "sessions_state"));
+
+                alternativeTaken.Start();
+                using var program = Process.Start("dotnet", "\"" + typeof(LicenseHost).Assembly.Location + "\"");
+                var exited = program.WaitForExit(30000);
+                if (!exited) program.Kill();
+                Assert.True(exited);
+                Assert.Equal(1, program.ExitCode);
             }
             finally
             {
                 taken.Stop();
+                alternativeTaken.Stop();
             }
         }
 

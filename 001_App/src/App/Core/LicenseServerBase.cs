@@ -52,8 +52,7 @@ namespace App.Core {
 
     public void Dispose()
     {
-      // Throws if the server was never started.
-      server.Dispose();
+      server?.Dispose();
     }
 
     #endregion IDisposable Support
@@ -95,7 +94,12 @@ namespace App.Core {
         server.OnAny("/", HandleWithoutHeaders);
       }
 
-      server.RunAsync();
+      // A listener that cannot start has faulted the task by now; that failure stops the start.
+      var running = server.RunAsync();
+      if (running.IsFaulted)
+      {
+        running.GetAwaiter().GetResult();
+      }
     }
 
     private void ConfigureOptions(WebServerOptions options, bool useAlternative)
@@ -146,7 +150,7 @@ namespace App.Core {
         }
         catch (Exception e)
         {
-          e.Message.ToString();
+          Log2.LogError(e, "Сертификат не удалось загрузить. Сервер работает без HTTPS.");
         }
       }
     }
