@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using App.Core;
 using DistributedLicense.Session;
 using Newtonsoft.Json.Linq;
@@ -121,15 +122,16 @@ namespace App.Tests
         }
 
         [Fact]
-        public void DiscoveryAnswersOverTcp()
+        public void DiscoveryAnswersTheSenderOverTcp()
         {
             using var service = new TestService(TestService.License(1));
 
+            // The answer goes to the datagram's sender (127.0.0.1), not to the address it names.
             var listener = new TcpListener(IPAddress.Loopback, TestService.FreePort());
             Assert.Equal("127.0.0.1:" + service.Port, Encoding.ASCII.GetString(Discover(service, listener,
-                Encoding.ASCII.GetBytes("DISCOVER|127.0.0.1|" + ((IPEndPoint)listener.LocalEndpoint).Port))));
+                Encoding.ASCII.GetBytes("DISCOVER|127.0.0.2|" + ((IPEndPoint)listener.LocalEndpoint).Port))));
 
-            Assert.Equal(new byte[] { 127, 0, 0, 1 }, Discover(service, new TcpListener(IPAddress.Loopback, 8092), new byte[] { 127, 0, 0, 1 }));
+            Assert.Equal(new byte[] { 127, 0, 0, 1 }, Discover(service, new TcpListener(IPAddress.Loopback, 8092), new byte[] { 127, 0, 0, 2 }));
         }
 
         [Fact]
@@ -167,6 +169,25 @@ namespace App.Tests
 
             tracker.GetSession(SessionState.ComputeSessionId("a", "127.0.0.1"));
             Assert.Equal(1, tracker.GetFeatureStates().Single().Quantity);
+        }
+
+        [Fact]
+        public void FeatureStatesAreReadWhileSessionsComeAndGo()
+        {
+            var tracker = new LicenseTracker(TestService.License(100, (1, 100)));
+            var sessions = Task.Run(() =>
+            {
+                for (var i = 0; i < 20000; i++)
+                {
+                    tracker.RegisterSession(Session("s" + i, 1));
+                    if (i >= 10) tracker.GetSession(SessionState.ComputeSessionId("s" + (i - 10), "127.0.0.1"), silent: true);
+                }
+            });
+            while (!sessions.IsCompleted)
+                Assert.InRange(tracker.GetFeatureStates().Single().Quantity, 0, 100);
+            sessions.Wait();
+
+            Assert.Equal(100 - tracker.ActiveSessionCount, tracker.GetFeatureStates().Single().Quantity);
         }
 
         [Fact]

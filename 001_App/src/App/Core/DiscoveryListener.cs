@@ -33,11 +33,11 @@ namespace App.Core
                         if (message.StartsWith(StringTable.GetString276()))
                         {
                             var parts = message.Split('|');
-                            await ConnectAndSendAsync(Encoding.ASCII.GetBytes(string.Format(StringTable.GetString277(), state.Address, state.Port)), IPAddress.Parse(parts[1]), int.Parse(parts[2]));
+                            await ConnectAndSendAsync(Encoding.ASCII.GetBytes(string.Format(StringTable.GetString277(), state.Address, state.Port)), result.RemoteEndPoint.Address, int.Parse(parts[2]));
                         }
                         else
                         {
-                            await ConnectAndSendAsync(state.Address.GetAddressBytes(), new IPAddress(result.Buffer), ReplyPort);
+                            await ConnectAndSendAsync(state.Address.GetAddressBytes(), result.RemoteEndPoint.Address, ReplyPort);
                         }
                     }
                     catch (Exception ex)

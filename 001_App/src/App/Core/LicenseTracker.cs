@@ -9,8 +9,7 @@ namespace App.Core
 
     /// <summary>
     /// Tracks admitted sessions against the license seat count and, per feature id, how much of
-    /// that feature is left. Members that change state take _sessionLock; HasSession and
-    /// GetFeatureStates read without it.
+    /// that feature is left. Members that change or read state take _sessionLock.
     /// </summary>
     internal class LicenseTracker
     {
@@ -49,44 +48,50 @@ namespace App.Core
 
         public IReadOnlyList<FeatureState> GetFeatureStates()
         {
-            if (_licenseInfo == null || _numberOfFeatureUses == null)
+            lock (this._sessionLock)
             {
-                return new FeatureState[0];
-            }
+                if (_licenseInfo == null || _numberOfFeatureUses == null)
+                {
+                    return new FeatureState[0];
+                }
 
-            // Keys of _numberOfFeatureUses come from this same license, so First finds each one.
-            var features = _licenseInfo.Products.SelectMany(v => v.Features).ToList();
-            return this._numberOfFeatureUses
-                .Select(v =>
-                    new FeatureState(
-                        features.First(x => x.Id == v.Key), v.Value,
-                        this._sessions.Where(x => x.Context.Features.Any(f => f == v.Key))
-                            .Select(x => x.Context.Alias).ToArray()))
-                .ToList();
+                // Keys of _numberOfFeatureUses come from this same license, so First finds each one.
+                var features = _licenseInfo.Products.SelectMany(v => v.Features).ToList();
+                return this._numberOfFeatureUses
+                    .Select(v =>
+                        new FeatureState(
+                            features.First(x => x.Id == v.Key), v.Value,
+                            this._sessions.Where(x => x.Context.Features.Any(f => f == v.Key))
+                                .Select(x => x.Context.Alias).ToArray()))
+                    .ToList();
+            }
         }
 
         public void SetLicense(LicenseInfo licenseInfo)
         {
-            _licenseInfo = licenseInfo;
-            // Order matters: remaining counts are recomputed while _numberOfFeatureNodeUses still
-            // holds the previous license's quantities, and only then is that map replaced.
-            // Example: old quantity 5 with 2 in use leaves 3; a new quantity of 8 gives 3 + (8 -
-            // 5) = 6 left.
-            this._numberOfFeatureUses = _licenseInfo?.Products == null
-                ? new Dictionary<int, int>()
-                : _licenseInfo.Products.SelectMany(v => v.Features)
-                    .Where(v => v.Quantity.HasValue)
-                    .Distinct(new FeatureComparer()).ToList()
-                    .Select(v => this.FixFeatureState(v))
-                    .ToDictionary(x => x.Item1, x => x.Item2);
+            lock (this._sessionLock)
+            {
+                _licenseInfo = licenseInfo;
+                // Order matters: remaining counts are recomputed while _numberOfFeatureNodeUses still
+                // holds the previous license's quantities, and only then is that map replaced.
+                // Example: old quantity 5 with 2 in use leaves 3; a new quantity of 8 gives 3 + (8 -
+                // 5) = 6 left.
+                this._numberOfFeatureUses = _licenseInfo?.Products == null
+                    ? new Dictionary<int, int>()
+                    : _licenseInfo.Products.SelectMany(v => v.Features)
+                        .Where(v => v.Quantity.HasValue)
+                        .Distinct(new FeatureComparer()).ToList()
+                        .Select(v => this.FixFeatureState(v))
+                        .ToDictionary(x => x.Item1, x => x.Item2);
 
-            this._numberOfFeatureNodeUses = _licenseInfo?.Products == null
-                ? new Dictionary<int, int>()
-                : _licenseInfo.Products.SelectMany(v => v.Features)
-                    .Where(v => v.Quantity.HasValue)
-                    .Distinct(new FeatureComparer()).ToList()
-                    .Select(v => (v.Id, v.Quantity.Value))
-                    .ToDictionary(x => x.Item1, x => x.Item2);
+                this._numberOfFeatureNodeUses = _licenseInfo?.Products == null
+                    ? new Dictionary<int, int>()
+                    : _licenseInfo.Products.SelectMany(v => v.Features)
+                        .Where(v => v.Quantity.HasValue)
+                        .Distinct(new FeatureComparer()).ToList()
+                        .Select(v => (v.Id, v.Quantity.Value))
+                        .ToDictionary(x => x.Item1, x => x.Item2);
+            }
         }
 
         /// <summary>
@@ -123,11 +128,14 @@ namespace App.Core
 
         /// <summary>
         /// The first item is a counter bumped on every registration and removal. The session list
-        /// is the live field, not a copy.
+        /// is a copy taken under the lock.
         /// </summary>
         public (long sessionStates, LicenseInfo licenseInfo, List<SessionState> sessions) GetState()
         {
-            return (this._lastSessionsJsonUpdateTime, this._licenseInfo, this._sessions);
+            lock (this._sessionLock)
+            {
+                return (this._lastSessionsJsonUpdateTime, this._licenseInfo, this._sessions.ToList());
+            }
         }
 
         /// <summary>
@@ -215,7 +223,10 @@ namespace App.Core
 
         public bool HasSession(string nodeId)
         {
-            return this._sessions.Any(v => v.Id == nodeId);
+            lock (this._sessionLock)
+            {
+                return this._sessions.Any(v => v.Id == nodeId);
+            }
         }
 
         /// <summary>
