@@ -234,13 +234,13 @@ namespace App.Core
 
         public void Dispose()
         {
-            // The flag makes repeated calls harmless. The token is cancelled before shutdown;
-            // shutdown does not wait for running jobs.
+            // The flag makes repeated calls harmless. The token is cancelled before shutdown, which
+            // is awaited without it; shutdown does not wait for running jobs.
             if (!disposed)
             {
                 disposed = true;
                 cancellationTokenSource.Cancel();
-                scheduler?.Shutdown(false, cancellationTokenSource.Token);
+                scheduler?.Shutdown(false).GetAwaiter().GetResult();
                 licenseServer?.Dispose();
             }
             GC.SuppressFinalize(this);

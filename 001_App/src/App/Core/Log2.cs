@@ -13,6 +13,7 @@ namespace App.Core
     internal static class Log2
 	{
         private static ConcurrentBag<DistributedLicense.LogRow> rows;
+        private static readonly object rowsLock = new object();
         private static TimeSpan pruneInterval;
         private static bool writeToConsole;
         private static ConsoleColor defaultForegroundColor;
@@ -96,7 +97,10 @@ namespace App.Core
             // The row keeps the formatted text and passes the message type as its color value.
             var txt = string.Format(StringTable.GetString39(), DateTime.Now, msg);
 
-            rows?.Add(new DistributedLicense.LogRow(msgType, txt));
+            lock (rowsLock)
+            {
+                rows?.Add(new DistributedLicense.LogRow(msgType, txt));
+            }
 
             if (writeToConsole)
             {
@@ -146,9 +150,11 @@ namespace App.Core
                 try
                 {
                     // Keeps only rows newer than the previous pass, so a row lives between one and
-                    // two intervals. Rows added while the bag is being copied can be lost when it
-                    // is swapped.
-                    rows = new ConcurrentBag<DistributedLicense.LogRow>(rows.Where(x => x.Date > cutoff));
+                    // two intervals. Rows are added under the same lock, so none is lost in the swap.
+                    lock (rowsLock)
+                    {
+                        rows = new ConcurrentBag<DistributedLicense.LogRow>(rows.Where(x => x.Date > cutoff));
+                    }
                     cutoff = DateTime.Now;
                 }
                 catch (Exception ex)

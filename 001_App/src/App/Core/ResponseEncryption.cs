@@ -11,7 +11,7 @@ namespace App.Core {
       // Empty content goes out unencrypted.
       if (string.IsNullOrEmpty(response.Content())) return response;
 
-      var algorithm = System.Security.Cryptography.Aes.Create();
+      using var algorithm = System.Security.Cryptography.Aes.Create();
 
       // Format is four ';'-separated parts: RSA-wrapped UTC time, IV and key, then AES-encrypted
       // content; clients must split in this order.

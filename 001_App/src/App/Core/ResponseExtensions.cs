@@ -15,8 +15,7 @@ namespace App.Core {
       if (response.Content()?.Length > 0)
       {
         context.Response.ContentType = (response.Kind()).ToContentType();
-        // The send is started and not awaited, and the method returns at once.
-        context.SendDataAsync(WriteContent, response.Content());
+        return context.SendDataAsync(WriteContent, response.Content());
       }
 
       return Task.CompletedTask;
