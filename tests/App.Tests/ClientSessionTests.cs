@@ -167,7 +167,7 @@ namespace App.Tests
             Assert.Equal(0, tracker.GetFeatureStates().Single().Quantity);
             Assert.False(tracker.CanAdmit(new[] { 1 }));
 
-            tracker.GetSession(SessionState.ComputeSessionId("a", "127.0.0.1"));
+            tracker.RemoveSession(SessionState.ComputeSessionId("a", "127.0.0.1"));
             Assert.Equal(1, tracker.GetFeatureStates().Single().Quantity);
         }
 
@@ -180,7 +180,7 @@ namespace App.Tests
                 for (var i = 0; i < 20000; i++)
                 {
                     tracker.RegisterSession(Session("s" + i, 1));
-                    if (i >= 10) tracker.GetSession(SessionState.ComputeSessionId("s" + (i - 10), "127.0.0.1"), silent: true);
+                    if (i >= 10) tracker.RemoveSession(SessionState.ComputeSessionId("s" + (i - 10), "127.0.0.1"), silent: true);
                 }
             });
             while (!sessions.IsCompleted)

@@ -21,7 +21,7 @@ namespace Handlers
                 var sessionId = request.QueryParameters()[StringTable.GetString157()];
                 var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
 
-                routeLookup.FindById(routeId).EndSession(sessionId);
+                routeLookup.FindById(routeId).RefreshSession(sessionId);
             }
             catch (ArgumentException)
             {

@@ -16,7 +16,7 @@ namespace App.Core
         {
             var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
             var tracker = routeLookup.FindById(routeId);
-            tracker.GetSession(request.QueryParameters()[StringTable.GetString157()], false);
+            tracker.RemoveSession(request.QueryParameters()[StringTable.GetString157()], false);
 
             return ApiResponse2.Ok();
         }

@@ -19,8 +19,8 @@ namespace App.Core
             var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
 
             var tracker = routeLookup.FindById(routeId);
-            tracker.GetActiveSessions();
-            tracker.FindSession(SessionState.ComputeSessionId(request.QueryParameters()[StringTable.GetString153()], request.RemoteAddress().ToString())).TryInvoke(session => tracker.GetSession(session.Id, true));
+            tracker.RemoveExpiredSessions();
+            tracker.FindSession(SessionState.ComputeSessionId(request.QueryParameters()[StringTable.GetString153()], request.RemoteAddress().ToString())).TryInvoke(session => tracker.RemoveSession(session.Id, true));
 
             var features = tracker.GetFeatureStates().Select(state => new GetFeaturesResponse { Id = state.Feature.Id, Name = state.Feature.Name, Quantity = state.Quantity, MaxQuantity = (int)state.Feature.Quantity, Aliases = state.Aliases });
 

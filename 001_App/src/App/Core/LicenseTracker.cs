@@ -13,7 +13,7 @@ namespace App.Core
     /// </summary>
     internal class LicenseTracker
     {
-        private long _lastSessionsJsonUpdateTime;
+        private long _sessionsVersion;
         private LicenseInfo _licenseInfo;
         private DateTime? _lastTimeoutRemove;
         private int _numberOfUses;
@@ -27,7 +27,7 @@ namespace App.Core
         /// Quantity per feature id from the last license applied, kept so the next SetLicense can
         /// shift remaining counts by the change.
         /// </summary>
-        private IDictionary<int, int> _numberOfFeatureNodeUses = new Dictionary<int, int>();
+        private IDictionary<int, int> _featureQuantities = new Dictionary<int, int>();
 
         private readonly List<SessionState> _sessions = new List<SessionState>();
         public int SeatCount => _licenseInfo?.NumberOfSeats ?? 0;
@@ -72,7 +72,7 @@ namespace App.Core
             lock (this._sessionLock)
             {
                 _licenseInfo = licenseInfo;
-                // Order matters: remaining counts are recomputed while _numberOfFeatureNodeUses still
+                // Order matters: remaining counts are recomputed while _featureQuantities still
                 // holds the previous license's quantities, and only then is that map replaced.
                 // Example: old quantity 5 with 2 in use leaves 3; a new quantity of 8 gives 3 + (8 -
                 // 5) = 6 left.
@@ -84,7 +84,7 @@ namespace App.Core
                         .Select(v => this.FixFeatureState(v))
                         .ToDictionary(x => x.Item1, x => x.Item2);
 
-                this._numberOfFeatureNodeUses = _licenseInfo?.Products == null
+                this._featureQuantities = _licenseInfo?.Products == null
                     ? new Dictionary<int, int>()
                     : _licenseInfo.Products.SelectMany(v => v.Features)
                         .Where(v => v.Quantity.HasValue)
@@ -121,7 +121,7 @@ namespace App.Core
             return (feature.Id, this._numberOfFeatureUses.ContainsKey(feature.Id)
                 ? this.FixFeatureState(
                     this._numberOfFeatureUses[feature.Id],
-                    this._numberOfFeatureNodeUses.ContainsKey(feature.Id) ? this._numberOfFeatureNodeUses[feature.Id] : quantity,
+                    this._featureQuantities.ContainsKey(feature.Id) ? this._featureQuantities[feature.Id] : quantity,
                     quantity)
                 : quantity);
         }
@@ -130,11 +130,11 @@ namespace App.Core
         /// The first item is a counter bumped on every registration and removal. The session list
         /// is a copy taken under the lock.
         /// </summary>
-        public (long sessionStates, LicenseInfo licenseInfo, List<SessionState> sessions) GetState()
+        public (long version, LicenseInfo licenseInfo, List<SessionState> sessions) GetState()
         {
             lock (this._sessionLock)
             {
-                return (this._lastSessionsJsonUpdateTime, this._licenseInfo, this._sessions.ToList());
+                return (this._sessionsVersion, this._licenseInfo, this._sessions.ToList());
             }
         }
 
@@ -176,7 +176,7 @@ namespace App.Core
         {
             lock (this._sessionLock)
             {
-                this._lastSessionsJsonUpdateTime += 1;
+                this._sessionsVersion += 1;
 
                 var existingSession = this.FindSession(session.Id);
                 if (existingSession != null)
@@ -185,7 +185,7 @@ namespace App.Core
                     session.Context.Features.ToList().ForEach(this.IncrementFeature);
 
                     existingSession.Context = session.Context;
-                    this.EndSession(existingSession.Id);
+                    this.RefreshSession(existingSession.Id);
 
                     session = existingSession;
                 }
@@ -202,30 +202,28 @@ namespace App.Core
                     if (this._numberOfUses >= this.SeatCount)
                     {
                         var leastActiveSession = this._sessions.First(v => v.IsExpired());
-                        this.GetSession(leastActiveSession.Id, silent: false);
+                        this.RemoveSession(leastActiveSession.Id, silent: false);
                         Log2.LogDebug(
                             $"Logged out {leastActiveSession} in favour of newer session. Session timeout = {SessionState.MINUTES_TO_DISCONNECT} min.");
                     }
 
                     this._sessions.Add(session);
                     session.Context.Features.ToList().ForEach(this.IncrementFeature);
-                    var numberOfUses = this._numberOfUses;
-                    this._numberOfUses = numberOfUses + 1;
+                    this._numberOfUses += 1;
                 }
 
-                var nodeId = session.Id;
                 var products = this._licenseInfo.Products?.Select(v => v.WithExtractedFeatures(session.Context.Features))
                     .ToList();
 
-                return (nodeId, products);
+                return (session.Id, products);
             }
         }
 
-        public bool HasSession(string nodeId)
+        public bool HasSession(string sessionId)
         {
             lock (this._sessionLock)
             {
-                return this._sessions.Any(v => v.Id == nodeId);
+                return this._sessions.Any(v => v.Id == sessionId);
             }
         }
 
@@ -233,19 +231,19 @@ namespace App.Core
         /// Updates the refresh time of the matching session, matched only while the license is OK;
         /// the session stays in the list.
         /// </summary>
-        public void EndSession(string nodeId)
+        public void RefreshSession(string sessionId)
         {
             lock (this._sessionLock)
             {
                 SafeInvokeExtensions.TryInvoke(
-                    this._sessions.FirstOrDefault(v => v.Id == nodeId && this._licenseInfo?.IsOk == true),
+                    this._sessions.FirstOrDefault(v => v.Id == sessionId && this._licenseInfo?.IsOk == true),
                     v => v.Refresh(),
-                    () => { throw new ArgumentException(StringTable.GetString210() + nodeId + StringTable.GetString176()); },
+                    () => { throw new ArgumentException(StringTable.GetString210() + sessionId + StringTable.GetString176()); },
                     null);
             }
         }
 
-        public IReadOnlyList<SessionState> GetActiveSessions()
+        public IReadOnlyList<SessionState> RemoveExpiredSessions()
         {
             lock (this._sessionLock)
             {
@@ -260,15 +258,15 @@ namespace App.Core
         /// Removes the session and releases its seat and features; the use count never drops below
         /// zero. silent only suppresses the log line.
         /// </summary>
-        public SessionState GetSession(string nodeId, bool silent = false)
+        public SessionState RemoveSession(string sessionId, bool silent = false)
         {
             lock (this._sessionLock)
             {
                 return SafeInvokeExtensions.TryInvoke(
-                        this._sessions.FirstOrDefault(v => v.Id == nodeId),
+                        this._sessions.FirstOrDefault(v => v.Id == sessionId),
                         v =>
                         {
-                            this._lastSessionsJsonUpdateTime += 1;
+                            this._sessionsVersion += 1;
                             this._sessions.Remove(v);
                             this._numberOfUses = Math.Max(this._numberOfUses - 1, 0);
                             v.Context.Features.ToList().ForEach(this.DecrementFeature);
@@ -281,17 +279,17 @@ namespace App.Core
 
                             return v;
                         },
-                        () => { throw new ArgumentException("Не удался выйти из сессии. Нода не найдена: " + nodeId + StringTable.GetString176()); },
+                        () => { throw new ArgumentException("Не удался выйти из сессии. Нода не найдена: " + sessionId + StringTable.GetString176()); },
                         null)
                     ;
             }
         }
 
-        public SessionState FindSession(string nodeId)
+        public SessionState FindSession(string sessionId)
         {
             lock (this._sessionLock)
             {
-                return this._sessions.FirstOrDefault(v => v.Id == nodeId);
+                return this._sessions.FirstOrDefault(v => v.Id == sessionId);
             }
         }
 
@@ -317,7 +315,7 @@ namespace App.Core
 
         private SessionState DisconnectSession(SessionState session)
         {
-            return this.GetSession(session.Id, false);
+            return this.RemoveSession(session.Id, false);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace App.Core
             {
                 foreach (var tracker in licenseTrackers)
                 {
-                    tracker.GetActiveSessions();
+                    tracker.RemoveExpiredSessions();
                 }
             }
             catch (System.Exception ex)
