@@ -220,7 +220,7 @@ namespace App.Tests
 
         private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(owner);
 
-        private static IReadOnlyList<LicenseTracker> Trackers(LicenseHost host) => Field<RouteRegistry>(host, "routeRegistry").GetRoutes();
+        private static IReadOnlyList<LicenseTracker> Trackers(LicenseHost host) => Field<RouteRegistry>(host, "routeRegistry").GetTrackers();
 
         private static byte[] Discover(TestService service, TcpListener listener, byte[] datagram)
         {

@@ -158,9 +158,9 @@ namespace App.Tests
         private static IEnumerable<LicenseStatus> Check(params LicenseInfo[] licenses)
         {
             var registry = new RouteRegistry();
-            registry.SetRoutes(licenses.Select(license => new LicenseTracker(license)).ToList());
+            registry.SetTrackers(licenses.Select(license => new LicenseTracker(license)).ToList());
             new ScheduledJobFactory(registry, TestService.AppConfig, ServerConfiguration.Generate()).CreateLicenseJob().Execute(null).Wait();
-            return registry.GetRoutes().Select(tracker => tracker.License().LicenseStatus).ToList();
+            return registry.GetTrackers().Select(tracker => tracker.License().LicenseStatus).ToList();
         }
 
         private IEnumerable<string> Served(string text)

@@ -12,13 +12,13 @@ namespace Handlers
     internal class ActivationHandler : IRequestProcessor
     {
         private readonly string _licenseFilePath;
-        private readonly RouteRegistry _licenseService;
+        private readonly RouteRegistry _routeRegistry;
         private readonly ILicensingApiClient _licenseActivationService;
 
-        public ActivationHandler(string checkLicenseFilePath, RouteRegistry licenseService, ILicensingApiClient licenseActivationService, IConfigurationWriter[] syncLicenseFiles)
+        public ActivationHandler(string checkLicenseFilePath, RouteRegistry routeRegistry, ILicensingApiClient licenseActivationService, IConfigurationWriter[] syncLicenseFiles)
         {
             this._licenseFilePath = checkLicenseFilePath;
-            this._licenseService = licenseService ?? throw new NotImplementedException(StringTable.GetString232());
+            this._routeRegistry = routeRegistry ?? throw new NotImplementedException(StringTable.GetString232());
             this._licenseActivationService = licenseActivationService ?? throw new NotImplementedException(StringTable.GetString233());
         }
 
@@ -34,19 +34,19 @@ namespace Handlers
                 ApiResponse response = _licenseActivationService.RevokeLicense(number).GetAwaiter().GetResult();
 
                 // Local state changes only after the server confirms; a null or error response
-                // leaves the file and route untouched.
+                // leaves the file and tracker untouched.
                 if (response?.Status == ResponseStatus.OK)
                 {
-                    var licenseDates = _licenseService.GetRoutes();
-                    for (int i = 0; i < licenseDates.Count; i++)
+                    var trackers = _routeRegistry.GetTrackers();
+                    for (int i = 0; i < trackers.Count; i++)
                     {
-                        if (licenseDates[i].License()?.Number == number)
+                        if (trackers[i].License()?.Number == number)
                         {
-                            // The file index is the route's position, so the file is deleted
-                            // before the route is removed, while i still matches the stored
+                            // The file index is the tracker's position, so the file is deleted
+                            // before the tracker is removed, while i still matches the stored
                             // licence.
                             LicenseStorage.DeleteLicense(_licenseFilePath, i);
-                            _licenseService.RemoveRoute(licenseDates[i]);
+                            _routeRegistry.RemoveTracker(trackers[i]);
 
                             Log2.LogDebug(StringTable.GetString235());
                             // Stops at the first match, so at most one local licence is removed
@@ -55,7 +55,7 @@ namespace Handlers
                         }
                     }
 
-                    // Success is returned even when no local route matched the number.
+                    // Success is returned even when no local tracker matched the number.
                     return ApiResponse2.FromText(response.ActivationCode, AccessLevel.status_ok);
                 }
                 // A null response means no answer at all and gets its own message; otherwise the

@@ -14,14 +14,14 @@ namespace Handlers
     internal class LicenseRequestHandler : IRequestProcessor
     {
         private readonly string _licenseFilePath;
-        private readonly RouteRegistry _licenseService;
+        private readonly RouteRegistry _routeRegistry;
         private readonly ILicensingApiClient _licenseActivationService;
         private readonly IConfigurationWriter[] _syncLicenseFiles;
 
-        public LicenseRequestHandler(string checkLicenseFilePath, RouteRegistry licenseService, ILicensingApiClient licenseActivationService, IConfigurationWriter[] syncLicenseFiles)
+        public LicenseRequestHandler(string checkLicenseFilePath, RouteRegistry routeRegistry, ILicensingApiClient licenseActivationService, IConfigurationWriter[] syncLicenseFiles)
         {
             this._licenseFilePath = checkLicenseFilePath;
-            this._licenseService = licenseService ?? throw new ArgumentNullException(nameof(licenseService));
+            this._routeRegistry = routeRegistry ?? throw new ArgumentNullException(nameof(routeRegistry));
             this._licenseActivationService = licenseActivationService ?? throw new ArgumentNullException(nameof(licenseActivationService));
             this._syncLicenseFiles = syncLicenseFiles ?? throw new ArgumentNullException(nameof(syncLicenseFiles));
         }
@@ -34,10 +34,10 @@ namespace Handlers
             if (response?.Status == ResponseStatus.OK)
             {
                 var license = LicenseStorage.ParseLicense(response.LicenseXML);
-                var index = _licenseService.GetRoutes().Count;
+                var index = _routeRegistry.GetTrackers().Count;
 
                 LicenseStorage.SaveLicense(_licenseFilePath, response.LicenseXML, index);
-                _licenseService.AddRoute(new LicenseTracker(license));
+                _routeRegistry.AddTracker(new LicenseTracker(license));
                 // As the check job records it: the machine's fingerprint beside the connection time; the
                 // alias goes where the status route reads it (ReadFingerPrint).
                 ConnectionHelpers.WriteConnectionInfo(_syncLicenseFiles, MachineFingerprint.GetMachineFingerprint(), DateTime.UtcNow);

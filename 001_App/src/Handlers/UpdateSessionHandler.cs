@@ -19,9 +19,9 @@ namespace Handlers
             try
             {
                 var sessionId = request.QueryParameters()[StringTable.GetString157()];
-                var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
+                var licenseId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
 
-                routeLookup.FindById(routeId).RefreshSession(sessionId);
+                routeLookup.FindById(licenseId).RefreshSession(sessionId);
             }
             catch (ArgumentException)
             {

@@ -33,8 +33,8 @@ namespace App.Core
 
             var clientName = GetParameter(request, StringTable.GetString202());
             var clientInfo = GetParameter(request, StringTable.GetString203());
-            var routeId = GetParameter(request, StringTable.GetString204());
-            var tracker = routeLookup.FindById(routeId);
+            var licenseId = GetParameter(request, StringTable.GetString204());
+            var tracker = routeLookup.FindById(licenseId);
             var session = new SessionState(new SessionStateContext(clientId, request.RemoteAddress(), featureIds, clientName, clientInfo));
 
             if (tracker.CanAdmit(featureIds, session))

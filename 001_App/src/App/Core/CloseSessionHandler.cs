@@ -14,8 +14,8 @@ namespace App.Core
 
         public ApiResponse2 Handle(RequestInfo request)
         {
-            var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
-            var tracker = routeLookup.FindById(routeId);
+            var licenseId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
+            var tracker = routeLookup.FindById(licenseId);
             tracker.RemoveSession(request.QueryParameters()[StringTable.GetString157()], false);
 
             return ApiResponse2.Ok();

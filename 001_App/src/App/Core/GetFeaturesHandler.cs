@@ -16,9 +16,9 @@ namespace App.Core
 
         public ApiResponse2 Handle(RequestInfo request)
         {
-            var routeId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
+            var licenseId = request.QueryParameters().ContainsKey(StringTable.GetString204()) ? request.QueryParameters()[StringTable.GetString204()] : null;
 
-            var tracker = routeLookup.FindById(routeId);
+            var tracker = routeLookup.FindById(licenseId);
             tracker.RemoveExpiredSessions();
             tracker.FindSession(SessionState.ComputeSessionId(request.QueryParameters()[StringTable.GetString153()], request.RemoteAddress().ToString())).TryInvoke(session => tracker.RemoveSession(session.Id, true));
 

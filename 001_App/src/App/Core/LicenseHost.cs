@@ -81,13 +81,13 @@ namespace App.Core
 
         public LicenseHost ReportLicenses(IReadOnlyList<LicenseInfo> licenses)
         {
-            // Duplicates are removed before the routes are built, so the route list and the index
+            // Duplicates are removed before the trackers are built, so the tracker list and the index
             // used for deletion below refer to the same positions.
             licenses = RemoveDuplicateLicenses(licenses);
 
             if (licenses == null || !licenses.Any())
             {
-                routeRegistry.SetRoutes(new List<LicenseTracker>());
+                routeRegistry.SetTrackers(new List<LicenseTracker>());
 
                 Log2.LogInfo(StringTable.GetString3());
 
@@ -96,7 +96,7 @@ namespace App.Core
 
             // One tracker per license keeps positions aligned with license indexes; failed
             // licenses get a tracker holding null.
-            routeRegistry.SetRoutes(licenses.Select(x => new LicenseTracker(x.IsOk ? x : null)).ToList());
+            routeRegistry.SetTrackers(licenses.Select(x => new LicenseTracker(x.IsOk ? x : null)).ToList());
 
             for (int index = 0; index < licenses.Count; index++)
             {

@@ -11,7 +11,7 @@ namespace App.Core
         public static Route[] CreateRoutes(RouteRegistry routeRegistry, ApplicationConfiguration applicationConfiguration,
             ServerConfiguration serverConfiguration, ScheduledJobFactory jobFactory)
         {
-            var licenses = routeRegistry.GetRoutes();
+            var trackers = routeRegistry.GetTrackers();
             var lookup = routeRegistry.CreateLookup();
             var configurationWriters = ValidationFactory.CreateValidationSources(applicationConfiguration.AppTitle);
             var blockadeManager = new BlockadeManager(configurationWriters);
@@ -21,14 +21,14 @@ namespace App.Core
                 Route.Create(string.Empty, HttpMethod.Get, new IndexPageHandler(), false),
                 Route.Create(StringTable.GetString150(), HttpMethod.Get, new InfoHandler(), false),
                 Route.Create(StringTable.GetString151(), HttpMethod.Get, new ServerInfoHandler(), false),
-                Route.Create(StringTable.GetString152(), HttpMethod.Get, new SessionStatusEndpoint(serverConfiguration, licenses, configurationWriters), false),
+                Route.Create(StringTable.GetString152(), HttpMethod.Get, new SessionStatusEndpoint(serverConfiguration, trackers, configurationWriters), false),
                 Route.CreateWithRequiredKeys(StringTable.GetString109(), HttpMethod.Get, new[] { StringTable.GetString153() }, new GetFeaturesHandler(lookup), false),
-                Route.Create(StringTable.GetString154(), HttpMethod.Get, new GetSessionsHandler(licenses), false),
+                Route.Create(StringTable.GetString154(), HttpMethod.Get, new GetSessionsHandler(trackers), false),
                 Route.CreateWithRequiredKeys(StringTable.GetString155(), HttpMethod.Post, new[] { StringTable.GetString153() }, new BookSessionHandler(lookup, blockadeManager), true),
                 Route.CreateWithRequiredKeys(StringTable.GetString156(), HttpMethod.Post, new[] { StringTable.GetString157() }, new UpdateSessionHandler(lookup), false),
                 Route.CreateWithRequiredKeys(StringTable.GetString158(), HttpMethod.Post, new[] { StringTable.GetString157() }, new CloseSessionHandler(lookup), false),
                 Route.Create(StringTable.GetString159(), HttpMethod.Get, new TriggerJobHandler(jobFactory), false),
-                Route.Create(StringTable.GetString160(), HttpMethod.Get, new SessionStateHandler(licenses), false),
+                Route.Create(StringTable.GetString160(), HttpMethod.Get, new SessionStateHandler(trackers), false),
                 Route.CreateWithRequiredKeys(StringTable.GetString161(), HttpMethod.Post, new[] { StringTable.GetString162(), StringTable.GetString153() },
                     new LicenseRequestHandler(applicationConfiguration.AppTitle, routeRegistry, new LicenseApiClient(null, configurationWriters, applicationConfiguration.LicenseServerUrl, serverConfiguration), configurationWriters), false),
                 Route.CreateWithRequiredKeys(StringTable.GetString163(), HttpMethod.Post, new[] { StringTable.GetString164() },

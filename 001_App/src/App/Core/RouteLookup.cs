@@ -7,24 +7,24 @@ namespace App.Core
 {
     internal class RouteLookup
     {
-        private readonly IReadOnlyList<LicenseTracker> routes;
+        private readonly IReadOnlyList<LicenseTracker> trackers;
 
-        public RouteLookup(IReadOnlyList<LicenseTracker> routes)
+        public RouteLookup(IReadOnlyList<LicenseTracker> trackers)
         {
-            this.routes = routes;
+            this.trackers = trackers;
         }
 
         public LicenseTracker FindById(string id)
         {
-            LicenseTracker route;
+            LicenseTracker tracker;
 
             if (!string.IsNullOrEmpty(id))
-                route = routes.FirstOrDefault(x => x.License().Id == id) ??
+                tracker = trackers.FirstOrDefault(x => x.License().Id == id) ??
                         throw new ArgumentException(StringTable.GetString175() + id + StringTable.GetString176());
             else
-                route = routes.FirstOrDefault();
+                tracker = trackers.FirstOrDefault();
 
-            return route;
+            return tracker;
         }
     }
 }

@@ -4,31 +4,31 @@ namespace App.Core
 {
     internal class RouteRegistry
     {
-        private List<LicenseTracker> routes;
+        private List<LicenseTracker> trackers;
 
         public RouteLookup CreateLookup()
         {
-            return new RouteLookup(routes);
+            return new RouteLookup(trackers);
         }
 
-        public IReadOnlyList<LicenseTracker> GetRoutes()
+        public IReadOnlyList<LicenseTracker> GetTrackers()
         {
-            return routes;
+            return trackers;
         }
 
-        public void SetRoutes(List<LicenseTracker> routes)
+        public void SetTrackers(List<LicenseTracker> trackers)
         {
-            this.routes = routes;
+            this.trackers = trackers;
         }
 
-        public void AddRoute(LicenseTracker route)
+        public void AddTracker(LicenseTracker tracker)
         {
-            routes.Add(route);
+            trackers.Add(tracker);
         }
 
-        public void RemoveRoute(LicenseTracker route)
+        public void RemoveTracker(LicenseTracker tracker)
         {
-            routes.Remove(route);
+            trackers.Remove(tracker);
         }
     }
 }

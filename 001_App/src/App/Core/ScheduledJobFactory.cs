@@ -51,7 +51,7 @@ namespace App.Core
                     return new CheckLicenseJobWrapper(CreateLicenseJob());
 
                 if (type == StringTable.GetString147())
-                    return new RemoveInactiveSessionsJobWrapper(new SessionRefreshJob(_routeRegistry.GetRoutes()));
+                    return new RemoveInactiveSessionsJobWrapper(new SessionRefreshJob(_routeRegistry.GetTrackers()));
 
                 if (type == StringTable.GetString148())
                     return new CheckUpdateJobWrapper(_applicationConfiguration.Version);
@@ -75,7 +75,7 @@ namespace App.Core
 
             return new LicenseCheckJob(
                 _applicationConfiguration.AppTitle,
-                _routeRegistry.GetRoutes(),
+                _routeRegistry.GetTrackers(),
                 licenseInfo => new LicenseApiClient(licenseInfo, endpoints, _applicationConfiguration.LicenseServerUrl, _serverConfiguration),
                 endpoints);
         }
