@@ -34,13 +34,13 @@ namespace App.Tests
         {
             Port = port;
             Host = new LicenseHost(AppConfig, ServerConfiguration.Generate())
-                .InstallService("test")
+                .ConfigureLogging("test")
                 .VerifyLicenseFiles()
                 .ReportLicenses(licenses)
-                .ReportStatus()
+                .RecoverPasswordFile()
                 .StartScheduler()
                 .StartServer()
-                .TestConnection();
+                .StartDiscovery();
             Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/") };
         }
 

@@ -53,10 +53,10 @@ namespace App.Core
 
         #region FluentApi
 
-        public LicenseHost InstallService(string url, bool promptUser = true)
+        public LicenseHost ConfigureLogging(string startMessage, bool useSerilog = true)
         {
-            LoggingSetup.Configure(appConfig.ServiceName, appConfig.AppTitle, promptUser, Environment.UserInteractive, null);
-            Log2.LogInfo(url);
+            LoggingSetup.Configure(appConfig.ServiceName, appConfig.AppTitle, useSerilog, Environment.UserInteractive, null);
+            Log2.LogInfo(startMessage);
             return this;
         }
 
@@ -181,7 +181,7 @@ namespace App.Core
             return this;
         }
 
-        public LicenseHost TestConnection()
+        public LicenseHost StartDiscovery()
         {
             try
             {
@@ -199,7 +199,7 @@ namespace App.Core
             return this;
         }
 
-        public LicenseHost ReportStatus()
+        public LicenseHost RecoverPasswordFile()
         {
             if (PasswordFile.TryRecover())
             {

@@ -33,15 +33,15 @@ namespace App.Core
             ServerConfiguration serverConfiguration = ServerConfiguration.Generate();
 
             // Order matters: logging is configured first so the later steps can log, and
-            // StartServer must come before TestConnection, which uses the port StartServer chose.
+            // StartServer must come before StartDiscovery, which uses the port StartServer chose.
             licenseHost = new LicenseHost(appConfig, serverConfiguration)
-                .InstallService(StringTable.GetString20() + appConfig.Version + StringTable.GetString21())
+                .ConfigureLogging(StringTable.GetString20() + appConfig.Version + StringTable.GetString21())
                 .VerifyLicenseFiles()
                 .ReportLicenses(LicenseStorage.LoadLicenses(appConfig.AppTitle))
-                .ReportStatus()
+                .RecoverPasswordFile()
                 .StartScheduler()
                 .StartServer()
-                .TestConnection();
+                .StartDiscovery();
 
             return true;
         }
