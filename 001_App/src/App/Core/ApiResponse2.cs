@@ -39,14 +39,14 @@ namespace App.Core {
 
     public static ApiResponse2 Ok()
     {
-      // A kind of 0 with null content means nothing is written, so no content type is looked up.
-      return new ApiResponse2(HttpStatusCode.OK, 0, null);
+      // A kind of None with null content means nothing is written, so no content type is looked up.
+      return new ApiResponse2(HttpStatusCode.OK, AccessLevel.None, null);
     }
 
     public static ApiResponse2 WithStatus(HttpStatusCode status, string content = null)
     {
       // Content decides the kind: text/plain with a body, none without.
-      return new ApiResponse2(status, content == null ? 0 : AccessLevel.Text, content);
+      return new ApiResponse2(status, content == null ? AccessLevel.None : AccessLevel.Text, content);
     }
 
     public static ApiResponse2 FromText(string content, AccessLevel kind = AccessLevel.Json)

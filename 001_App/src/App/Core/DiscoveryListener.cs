@@ -14,30 +14,24 @@ namespace App.Core
 
         public static void StartListening(IPAddress address, uint port)
         {
-            var state = new
-            {
-                Address = address,
-                Port = port,
-                Udp = new UdpClient()
-            };
-            var endPoint = new IPEndPoint(state.Address, (int)state.Port);
-            state.Udp.Client.Bind(endPoint);
+            var udp = new UdpClient();
+            udp.Client.Bind(new IPEndPoint(address, (int)port));
             Task.Factory.StartNew(async delegate
             {
                 while (true)
                 {
                     try
                     {
-                        var result = await state.Udp.ReceiveAsync();
+                        var result = await udp.ReceiveAsync();
                         var message = Encoding.ASCII.GetString(result.Buffer);
                         if (message.StartsWith(StringTable.GetString276()))
                         {
                             var parts = message.Split('|');
-                            await ConnectAndSendAsync(Encoding.ASCII.GetBytes(string.Format(StringTable.GetString277(), state.Address, state.Port)), result.RemoteEndPoint.Address, int.Parse(parts[2]));
+                            await ConnectAndSendAsync(Encoding.ASCII.GetBytes(string.Format(StringTable.GetString277(), address, port)), result.RemoteEndPoint.Address, int.Parse(parts[2]));
                         }
                         else
                         {
-                            await ConnectAndSendAsync(state.Address.GetAddressBytes(), result.RemoteEndPoint.Address, ReplyPort);
+                            await ConnectAndSendAsync(address.GetAddressBytes(), result.RemoteEndPoint.Address, ReplyPort);
                         }
                     }
                     catch (Exception ex)

@@ -78,15 +78,15 @@ namespace Handlers
         
         protected override Task HandleRequest(IHttpContext context)
         {
-            LicenseRouteHandler.RequestContext2 requestContext = new LicenseRouteHandler.RequestContext2
+            var requestContext = new RequestContext
             {
-                Request = RequestInfoFactory.BuildRequestInfo(context)
+                Request = context.BuildRequestInfo()
             };
             // The first route whose matcher accepts the request wins, so route order in the array
             // decides precedence. With no match the not-found builder runs; an exception is turned
             // into a server error by the error builder.
-            ApiResponse2 result = SafeInvokeExtensions.TryInvoke<Route, ApiResponse2>(Enumerable.FirstOrDefault(_routes, new Func<Route, bool>(requestContext.Matches)), new Func<Route, ApiResponse2>(requestContext.ExecuteRoute), new Func<ApiResponse2>(requestContext.BuildNotFound), new Func<Exception, ApiResponse2>(requestContext.BuildError));
-            return ResponseExtensions.SendResponse(context, result);
+            ApiResponse2 result = _routes.FirstOrDefault(requestContext.Matches).TryInvoke(requestContext.ExecuteRoute, requestContext.BuildNotFound, requestContext.BuildError);
+            return context.SendResponse(result);
         }
 
         private static ApiResponse2 InvokeRoute(Route route, RequestInfo request)
@@ -105,14 +105,10 @@ namespace Handlers
         /// Holds the request built once per call so the matcher, route call and fallbacks all see
         /// the same request info.
         /// </summary>
-        private sealed class RequestContext2
+        private sealed class RequestContext
         {
             internal RequestInfo Request;
 
-            public RequestContext2()
-            {
-            }
-            
             internal bool Matches(Route route)
             {
                 return route.Matcher().Matches(Request);
@@ -120,7 +116,7 @@ namespace Handlers
             
             internal ApiResponse2 ExecuteRoute(Route route)
             {
-                return LicenseRouteHandler.InvokeRoute(route, Request);
+                return InvokeRoute(route, Request);
             }
             
             internal ApiResponse2 BuildNotFound()

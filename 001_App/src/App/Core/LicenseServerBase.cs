@@ -138,11 +138,11 @@ namespace App.Core {
         try
         {
           // With a password the certificate is opened with it; otherwise it is loaded unprotected.
-          var certOpt = configuration.ServerCertifiateSettings.UsePassword ?
+          var certificate = configuration.ServerCertifiateSettings.UsePassword ?
             new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateSettings.FileName, certificateSettings.Password) :
             new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateSettings.FileName);
           options
-            .WithCertificate(certOpt)
+            .WithCertificate(certificate)
             .WithUrlPrefix(certificateSettings.Url);
 
           // Set only after the certificate and its prefix were both applied.

@@ -11,10 +11,10 @@ namespace App.Core {
       context.Response.StatusCode = (int) response.StatusCode();
       context.Response.ContentEncoding = Encoding.UTF8;
       // Empty or null content sends only the status, skipping the content-type lookup that would
-      // throw for kind 0.
+      // throw for kind None.
       if (response.Content()?.Length > 0)
       {
-        context.Response.ContentType = (response.Kind()).ToContentType();
+        context.Response.ContentType = response.Kind().ToContentType();
         return context.SendDataAsync(WriteContent, response.Content());
       }
 
@@ -34,7 +34,7 @@ namespace App.Core {
         case AccessLevel.Public:
           return "text/html";
         default:
-          // Any kind without a mapping, including 0, throws here, so it must only be reached with
+          // Any kind without a mapping, including None, throws here, so it must only be reached with
           // content present.
           throw new NotImplementedException("Content type isn't implemented");
       }

@@ -9,12 +9,12 @@ namespace App.Core {
     private HttpMethod method;
     private string[] requiredKeys;
 
-    public RouteMatcher(string path, HttpMethod method, string[] query)
+    public RouteMatcher(string path, HttpMethod method, string[] requiredKeys)
     {
       this.path = path;
       this.method = method;
       // Null becomes an empty list, which requires no keys.
-      requiredKeys = query ?? new string[0];
+      this.requiredKeys = requiredKeys ?? new string[0];
     }
 
     /// <summary>
