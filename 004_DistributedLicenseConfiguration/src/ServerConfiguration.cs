@@ -26,13 +26,13 @@ namespace DistributedLicense.Configuration
             ProxyUsername = proxySettings.Username;
             ProxyPassword = proxySettings.Password;
             ProxyUrl = proxySettings.Url;
-            SaveProxySettings();
+            SaveSettings();
         }
 
         public void UpdateCertificateSettings(IServerCertifiateSettings? certifiateSettings)
         {
             ServerCertifiateSettings = certifiateSettings != null ? new ServerCertifiateSettings(certifiateSettings) : null;
-            SaveProxySettings();
+            SaveSettings();
         }
 
         public IPAddress IPAddress { get; private set; }
@@ -108,10 +108,10 @@ namespace DistributedLicense.Configuration
             }
             if (confTable.ContainsKey("SSL"))
             {
-                var proxySettings = (IDictionary<string, object>)confTable["SSL"];
+                var certificateSettings = (IDictionary<string, object>)confTable["SSL"];
 
-                if (proxySettings.Any()) {
-                    ServerCertifiateSettings = BuildCertificateConfiguration(proxySettings);
+                if (certificateSettings.Any()) {
+                    ServerCertifiateSettings = BuildCertificateConfiguration(certificateSettings);
                 }
             }
         }
@@ -125,8 +125,8 @@ namespace DistributedLicense.Configuration
             }
             config.TryGetValue("Address", out object addressConfigValue);
             config.TryGetValue("Port", out object portConfigValue);
-            if (!config.TryGetValue("UseCertificate", out object useCertificateCofigValue)) {
-                useCertificateCofigValue = false;
+            if (!config.TryGetValue("UseCertificate", out object useCertificateConfigValue)) {
+                useCertificateConfigValue = false;
             }
 
             return new ServerCertifiateSettings(
@@ -134,10 +134,10 @@ namespace DistributedLicense.Configuration
                 (uint)(long)portConfigValue,
                 pfxFileNameConfigValue?.ToString(),
                 pfxPasswordConfigValue?.ToString(),
-                useCertificate: (bool)useCertificateCofigValue);
+                useCertificate: (bool)useCertificateConfigValue);
         }
 
-        private void SaveProxySettings()
+        private void SaveSettings()
         {
             if (!File.Exists(CONFIGURATION_FILE_PATH))
             {

@@ -9,13 +9,13 @@ using DistributedLicense.Session;
 namespace Handlers {
     internal class SessionStatusEndpoint : IRequestProcessor {
         private readonly ServerConfiguration _conf;
-        private IReadOnlyList<LicenseTracker> _clients;
-        private readonly IConfigurationWriter[] _managers;
+        private IReadOnlyList<LicenseTracker> _trackers;
+        private readonly IConfigurationWriter[] _writers;
 
-        public SessionStatusEndpoint(ServerConfiguration conf, IReadOnlyList<LicenseTracker> clients, IConfigurationWriter[] manager) {
+        public SessionStatusEndpoint(ServerConfiguration conf, IReadOnlyList<LicenseTracker> trackers, IConfigurationWriter[] writers) {
             _conf = conf ?? throw new System.ArgumentNullException(StringTable.GetString208());
-            _clients = clients ?? throw new System.ArgumentNullException(StringTable.GetString49());
-            _managers = manager ?? throw new System.ArgumentNullException(StringTable.GetString112());
+            _trackers = trackers ?? throw new System.ArgumentNullException(StringTable.GetString49());
+            _writers = writers ?? throw new System.ArgumentNullException(StringTable.GetString112());
         }
         
         /// <summary>
@@ -29,13 +29,13 @@ namespace Handlers {
             ApiResponse.LastNotificationLink = null;
 
             var wrapper = new SessionStatusResponseWrapper {
-                Alias = ConnectionHelpers.ReadFingerPrint(_managers),
-                LastOnline = ConnectionHelpers.ReadLastConnection(_managers),
+                Alias = ConnectionHelpers.ReadFingerPrint(_writers),
+                LastOnline = ConnectionHelpers.ReadLastConnection(_writers),
                 NotificationLink = notificationLink,
                 NewerAppVersion = _conf.IPAddress.Equals(request.RemoteAddress()) ? UpdateChecker.LatestVersion : null,
-                Managers = _clients.Select(v => {
-                    var (a, b, c) = v.GetState();
-                    return new SessionStatusResponse((a, b, c), v.GetFeatureStates());
+                Managers = _trackers.Select(v => {
+                    var (version, license, sessions) = v.GetState();
+                    return new SessionStatusResponse((version, license, sessions), v.GetFeatureStates());
                 }).ToList()
             };
 

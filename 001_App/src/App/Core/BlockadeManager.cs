@@ -12,15 +12,15 @@ namespace App.Core
     internal class BlockadeManager
     {
         private static readonly string BLOCKADES_FILENAME = "blockades.json";
-        private readonly IConfigurationWriter[] _blockadesNodeOptions;
+        private readonly IConfigurationWriter[] _writers;
         private List<BlockadeModel> _ipBlockades;
         public IReadOnlyList<BlockadeModel> Blockades => this._ipBlockades;
 
-        public BlockadeManager(IConfigurationWriter[] blockadesNodeOptions)
+        public BlockadeManager(IConfigurationWriter[] writers)
         {
-            this._blockadesNodeOptions = blockadesNodeOptions;
+            this._writers = writers;
             // Starts with an empty list when Load returns null.
-            this._ipBlockades = ConnectionHelpers.Load<List<BlockadeModel>>(this._blockadesNodeOptions, BLOCKADES_FILENAME) ?? new List<BlockadeModel>();
+            this._ipBlockades = ConnectionHelpers.Load<List<BlockadeModel>>(this._writers, BLOCKADES_FILENAME) ?? new List<BlockadeModel>();
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace App.Core
             }
 
             this._ipBlockades.Add(new BlockadeModel(ipAddress, alias));
-            ConnectionHelpers.Save<List<BlockadeModel>>(this._blockadesNodeOptions, BLOCKADES_FILENAME, this._ipBlockades);
+            ConnectionHelpers.Save<List<BlockadeModel>>(this._writers, BLOCKADES_FILENAME, this._ipBlockades);
         }
 
         public void Remove(string ipAddress)
@@ -49,7 +49,7 @@ namespace App.Core
             // Builds a new list rather than changing the one already handed out by Blockades; an
             // address that is not listed still triggers a save.
             this._ipBlockades = this._ipBlockades.Where(v => v.IpAddress != ipAddress).ToList();
-            ConnectionHelpers.Save<List<BlockadeModel>>(this._blockadesNodeOptions, BLOCKADES_FILENAME, this._ipBlockades);
+            ConnectionHelpers.Save<List<BlockadeModel>>(this._writers, BLOCKADES_FILENAME, this._ipBlockades);
         }
     }
 }

@@ -45,46 +45,46 @@ namespace App.Core
             enabled = value;
         }
 
-        public static void LogError(Exception ex, string exDescr)
+        public static void LogError(Exception ex, string description)
         {
-            AddRow(ConsoleColor.Red, StringTable.GetString33(), exDescr);
+            AddRow(ConsoleColor.Red, StringTable.GetString33(), description);
 
             if (ex == null)
             {
-                WriteLog(exDescr);
+                WriteLog(description);
                 return;
             }
-            WriteException(ex, exDescr);
+            WriteException(ex, description);
         }
 
-        public static void LogWarning(string v)
+        public static void LogWarning(string message)
         {
-            WriteLog(v);
-            AddRow(ConsoleColor.Magenta, StringTable.GetString34(), v);
+            WriteLog(message);
+            AddRow(ConsoleColor.Magenta, StringTable.GetString34(), message);
         }
 
-        public static void LogInfo(string v)
+        public static void LogInfo(string message)
         {
-            WriteLog(v);
-            AddRow(ConsoleColor.Green, StringTable.GetString35(), v);
+            WriteLog(message);
+            AddRow(ConsoleColor.Green, StringTable.GetString35(), message);
         }
 
-        public static void LogNotice(string v)
+        public static void LogNotice(string message)
         {
-            WriteLog(v);
-            AddRow(ConsoleColor.DarkYellow, StringTable.GetString36(), v);
+            WriteLog(message);
+            AddRow(ConsoleColor.DarkYellow, StringTable.GetString36(), message);
         }
 
-        public static void LogDebug(string v)
+        public static void LogDebug(string message)
         {
-            WriteLog(v);
-            AddRow(ConsoleColor.Cyan, StringTable.GetString37(), v);
+            WriteLog(message);
+            AddRow(ConsoleColor.Cyan, StringTable.GetString37(), message);
         }
 
-        public static void WriteLog(string v)
+        public static void WriteLog(string message)
         {
             // The level is one above Fatal, so minimum-level filters never drop these writes.
-            Log.Write(LogEventLevel.Fatal + 1, DateTime.Now + StringTable.GetString38() + v);
+            Log.Write(LogEventLevel.Fatal + 1, DateTime.Now + StringTable.GetString38() + message);
         }
 
         public static IEnumerable<DistributedLicense.LogRow> GetRows()

@@ -33,11 +33,11 @@ namespace App.Core
             return new[]
             {
                 (JobBuilder.Create<CheckLicenseJobWrapper>().Build(),
-                    SimpleScheduleTriggerBuilderExtensions.WithSimpleSchedule(TriggerBuilder.Create().StartNow(), x => x.WithIntervalInHours(1).RepeatForever().WithMisfireHandlingInstructionFireNow()).Build()),
+                    TriggerBuilder.Create().StartNow().WithSimpleSchedule(x => x.WithIntervalInHours(1).RepeatForever().WithMisfireHandlingInstructionFireNow()).Build()),
                 (JobBuilder.Create<RemoveInactiveSessionsJobWrapper>().Build(),
-                    SimpleScheduleTriggerBuilderExtensions.WithSimpleSchedule(TriggerBuilder.Create().StartNow(), x => x.WithIntervalInMinutes(2).RepeatForever().WithMisfireHandlingInstructionFireNow()).Build()),
+                    TriggerBuilder.Create().StartNow().WithSimpleSchedule(x => x.WithIntervalInMinutes(2).RepeatForever().WithMisfireHandlingInstructionFireNow()).Build()),
                 (JobBuilder.Create<CheckUpdateJobWrapper>().Build(),
-                    SimpleScheduleTriggerBuilderExtensions.WithSimpleSchedule(TriggerBuilder.Create().StartNow(), x => x.WithIntervalInHours(24).RepeatForever().WithMisfireHandlingInstructionFireNow()).Build())
+                    TriggerBuilder.Create().StartNow().WithSimpleSchedule(x => x.WithIntervalInHours(24).RepeatForever().WithMisfireHandlingInstructionFireNow()).Build())
             };
         }
 
