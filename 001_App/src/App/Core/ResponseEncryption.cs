@@ -15,13 +15,13 @@ namespace App.Core {
 
       // Format is four ';'-separated parts: RSA-wrapped UTC time, IV and key, then AES-encrypted
       // content; clients must split in this order.
-      var ciph = new System.Text.StringBuilder()
+      var encrypted = new System.Text.StringBuilder()
         .Append(RsaExtensions.RsaEncrypt(RsaKeys.CreateRsaFromSecondKey(), System.DateTime.UtcNow.ToString())).Append(";")
         .Append(RsaExtensions.RsaEncrypt(RsaKeys.CreateRsaFromSecondKey(), System.Convert.ToBase64String(algorithm.IV))).Append(";")
         .Append(RsaExtensions.RsaEncrypt(RsaKeys.CreateRsaFromSecondKey(), System.Convert.ToBase64String(algorithm.Key))).Append(";")
         .Append(AesExtensions.EncryptToBase64(algorithm, response.Content())).ToString();
 
-      return response.WithContent(ciph);
+      return response.WithContent(encrypted);
     }
   }
 }

@@ -42,8 +42,8 @@ namespace App.Core {
 
     private static Task WriteContent(IHttpContext context, object data)
     {
-      var ct = Encoding.UTF8.GetBytes(data as string);
-      context.Response.OutputStream.Write(ct, 0, ct.Length);
+      var bytes = Encoding.UTF8.GetBytes(data as string);
+      context.Response.OutputStream.Write(bytes, 0, bytes.Length);
 
       return Task.CompletedTask;
     }
