@@ -201,10 +201,10 @@ namespace App.Core
                     // expired, so the first expired session in list order is evicted.
                     if (this._numberOfUses >= this.SeatCount)
                     {
-                        var leastActiveSession = this._sessions.First(v => v.IsExpired());
-                        this.RemoveSession(leastActiveSession.Id, silent: false);
+                        var expiredSession = this._sessions.First(v => v.IsExpired());
+                        this.RemoveSession(expiredSession.Id, silent: false);
                         Log2.LogDebug(
-                            $"Logged out {leastActiveSession} in favour of newer session. Session timeout = {SessionState.MINUTES_TO_DISCONNECT} min.");
+                            $"Logged out {expiredSession} in favour of newer session. Session timeout = {SessionState.MINUTES_TO_DISCONNECT} min.");
                     }
 
                     this._sessions.Add(session);
